@@ -91,8 +91,8 @@ namespace TELSANIA.Cartographer.Plugins.Actions
                 ctx.Service,
                 ctx.TracingService,
                 eventType:  "export",
-                itemCount:  components.Count,
-                success:    0,
+                componentCount: components.Count,
+                aiCallCount: 0,
                 details:    format);
 
             // ─── Return Results ───────────────────────────────────────────

@@ -72,11 +72,11 @@ namespace TELSANIA.Cartographer.Plugins.Actions
                 summary = AiClient.GenerateSummary(
                     ctx.Service,
                     componentType: componentTypeName,
-                    name:          name,
-                    entity:        entity,
-                    trigger:       trigger,
+                    componentName: name,
+                    entityName:    entity,
+                    triggerEvent:  trigger,
                     rawMetadata:   rawMetadata,
-                    tracing:       ctx.TracingService);
+                    trace:         ctx.TracingService);
             }
             catch (Exception aiEx)
             {
@@ -87,8 +87,8 @@ namespace TELSANIA.Cartographer.Plugins.Actions
                     ctx.Service,
                     ctx.TracingService,
                     eventType: "ai_error",
-                    itemCount: 0,
-                    success:   0,
+                    componentCount: 0,
+                    aiCallCount: 0,
                     details:   aiErrMsg);
                 // Rethrow keeps the original stack after the failure is logged, so the caller
                 // still sees the AI error.
@@ -121,8 +121,8 @@ namespace TELSANIA.Cartographer.Plugins.Actions
                 ctx.Service,
                 ctx.TracingService,
                 eventType:  "ai_summary",
-                itemCount:  0,
-                success:    1,          // 1 = success
+                componentCount: 0,
+                aiCallCount: 1,
                 details:    $"{name} ({componentTypeName})");
 
             // ─── Return Result ────────────────────────────────────────────

@@ -337,7 +337,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
         /// </summary>
         public static Entity CreateComponentRecord(
             string name, string sourceId, int componentType,
-            Guid crawlConfigId, DateTime? sourceModifiedOn)
+            Guid crawlConfigId, DateTime? sourceModifiedOn = null)
         {
             var entity = new Entity("vb_component");
             entity["vb_name"] = TruncateName(name);
