@@ -220,7 +220,7 @@ namespace TELSANIA.StandIns
                 return true;
             var results = filter.Conditions.Select(c => Matches(entity, c))
                 .Concat(filter.Filters.Select(f => Matches(entity, f)));
-            return filter.FilterOperator == LogicalOperator.Or ? results.Any() && results.Any(r => r) : results.All(r => r);
+            return filter.FilterOperator == LogicalOperator.Or && results.Any() ? results.Any(r => r) : results.All(r => r);
         }
 
         private static bool Matches(Entity entity, ConditionExpression condition)
