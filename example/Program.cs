@@ -65,10 +65,7 @@ namespace TELSANIA.Example
         {
             Console.WriteLine();
             Console.WriteLine("== " + plugin.GetType().Name + " ==");
-            var parameters = new ParameterCollection();
-            for (int i = 0; i < inputs.Length; i += 2)
-                parameters[(string)inputs[i]] = inputs[i + 1];
-            var host = new StandInPluginHost(Org, parameters);
+            var host = new StandInPluginHost(Org, inputs);
             plugin.Execute(host);
             foreach (var output in host.Outputs.Where(o => o.Key != "FileBase64"))
                 Console.WriteLine(output.Key + ": " + output.Value);

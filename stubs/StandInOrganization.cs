@@ -252,11 +252,10 @@ namespace TELSANIA.StandIns
 
         private static bool Equal(object left, object right)
         {
+            // SortKey has already lower-cased texts, so plain equality ignores case.
             left = SortKey(left);
             right = SortKey(right);
-            if (left is string a && right is string b)
-                return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-            if (left is IComparable && right != null && left.GetType() != right.GetType() && IsNumber(left) && IsNumber(right))
+            if (IsNumber(left) && IsNumber(right))
                 return Convert.ToDecimal(left) == Convert.ToDecimal(right);
             return Equals(left, right);
         }

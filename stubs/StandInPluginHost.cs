@@ -11,10 +11,14 @@ namespace TELSANIA.StandIns
     {
         private readonly StandInOrganization _organization;
 
-        public StandInPluginHost(StandInOrganization organization, ParameterCollection inputs = null)
+        /// <summary>The inputs come as name, value pairs, as a caller of the custom action sets them.</summary>
+        public StandInPluginHost(StandInOrganization organization, params object[] inputs)
         {
             _organization = organization;
-            Context = new StandInExecutionContext(organization, inputs ?? new ParameterCollection());
+            var parameters = new ParameterCollection();
+            for (int i = 0; i < inputs.Length; i += 2)
+                parameters[(string)inputs[i]] = inputs[i + 1];
+            Context = new StandInExecutionContext(organization, parameters);
         }
 
         public StandInExecutionContext Context { get; }

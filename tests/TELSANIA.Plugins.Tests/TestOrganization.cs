@@ -67,10 +67,7 @@ namespace TELSANIA.Plugins.Tests
         /// <summary>Runs the plug-in through Execute with inputs given as name, value pairs.</summary>
         public ParameterCollection Run(IPlugin plugin, params object[] inputs)
         {
-            var parameters = new ParameterCollection();
-            for (int i = 0; i < inputs.Length; i += 2)
-                parameters[(string)inputs[i]] = inputs[i + 1];
-            LastHost = new StandInPluginHost(Org, parameters);
+            LastHost = new StandInPluginHost(Org, inputs);
             plugin.Execute(LastHost);
             return LastHost.Outputs;
         }
