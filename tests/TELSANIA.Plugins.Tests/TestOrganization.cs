@@ -13,7 +13,7 @@ namespace TELSANIA.Plugins.Tests
     internal class TestOrganization
     {
         public const int Active = 10001001, Expired = 10001004;
-        public const int Free = 10001000, Professional = 10001001;
+        public const int Free = 10001000, Professional = 10001001, Enterprise = 10001002;
         public const int Hosted = 10001000, Byok = 10001001;
 
         public readonly StandInOrganization Org = new StandInOrganization();

@@ -295,8 +295,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                 record["vb_unique_name"] = CrawlHelper.Truncate(uniqueName, 450);
                 record["vb_raw_metadata"] = rawMetadata;
 
-                service.Create(record);
-                result.Created++;
+                if (CrawlHelper.UpsertComponent(service, null, record, crawlConfigId)) result.Created++;
+                else result.Skipped++;
             }
         }
 

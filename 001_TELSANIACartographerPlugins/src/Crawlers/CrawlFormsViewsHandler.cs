@@ -346,8 +346,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                 record["vb_entity_logical_name"] = CrawlHelper.Truncate(entityLogicalName, 200);
                 record["vb_raw_metadata"] = rawMetadata;
 
-                service.Create(record);
-                result.Created++;
+                if (CrawlHelper.UpsertComponent(service, null, record, crawlConfigId)) result.Created++;
+                else result.Skipped++;
             }
         }
     }

@@ -172,8 +172,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                             stepName, messageName, primaryEntity, filteringAttributes,
                             stage, mode, rank, pluginTypeName, assemblyName);
 
-                        service.Create(comp);
-                        result.Created++;
+                        if (CrawlHelper.UpsertComponent(service, null, comp, crawlConfigId)) result.Created++;
+                        else result.Skipped++;
                     }
                 }
                 catch (Exception ex)

@@ -10,7 +10,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
         public int Created { get; set; }
         public int Updated { get; set; }
         /// <summary>
-        /// Covers unchanged, not-found and failed steps alike.
+        /// Covers unchanged, not-found and failed steps alike, and new rows that the licence tier's
+        /// component limit held back.
         /// </summary>
         public int Skipped { get; set; }
         public int Removed { get; set; }

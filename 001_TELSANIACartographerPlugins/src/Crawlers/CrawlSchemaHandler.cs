@@ -140,8 +140,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         newRecord["vb_unique_name"] = CrawlHelper.Truncate(logicalName, 450);
                         newRecord["vb_entity_logical_name"] = CrawlHelper.Truncate(logicalName, 200);
                         newRecord["vb_raw_metadata"] = jsonMeta;
-                        service.Create(newRecord);
-                        result.Created++;
+                        if (CrawlHelper.UpsertComponent(service, null, newRecord, crawlConfigId)) result.Created++;
+                        else result.Skipped++;
                     }
                 }
                 catch (Exception ex)
@@ -228,8 +228,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         newRecord["vb_unique_name"] = CrawlHelper.Truncate(logicalName, 450);
                         newRecord["vb_entity_logical_name"] = CrawlHelper.Truncate(entityLogicalName, 200);
                         newRecord["vb_raw_metadata"] = jsonMeta;
-                        service.Create(newRecord);
-                        result.Created++;
+                        if (CrawlHelper.UpsertComponent(service, null, newRecord, crawlConfigId)) result.Created++;
+                        else result.Skipped++;
                     }
                 }
                 catch (Exception ex)
@@ -319,8 +319,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         newRecord["vb_unique_name"] = CrawlHelper.Truncate(schemaName, 450);
                         newRecord["vb_entity_logical_name"] = CrawlHelper.Truncate(primaryEntity, 200);
                         newRecord["vb_raw_metadata"] = jsonMeta;
-                        service.Create(newRecord);
-                        result.Created++;
+                        if (CrawlHelper.UpsertComponent(service, null, newRecord, crawlConfigId)) result.Created++;
+                        else result.Skipped++;
                     }
                 }
                 catch (Exception ex)
@@ -407,8 +407,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         var newRecord = CrawlHelper.CreateComponentRecord(name, sourceComponentId, 10001031, crawlConfigId);
                         newRecord["vb_unique_name"] = CrawlHelper.Truncate(schemaName, 450);
                         newRecord["vb_raw_metadata"] = jsonMeta;
-                        service.Create(newRecord);
-                        result.Created++;
+                        if (CrawlHelper.UpsertComponent(service, null, newRecord, crawlConfigId)) result.Created++;
+                        else result.Skipped++;
                     }
                 }
                 catch (Exception ex)

@@ -400,8 +400,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                 if (uniqueName != null) newRecord["vb_unique_name"] = CrawlHelper.Truncate(uniqueName, 450);
                 newRecord["vb_raw_metadata"] = rawMetadata;
                 newRecord["vb_is_managed"] = isManaged;
-                service.Create(newRecord);
-                result.Created++;
+                if (CrawlHelper.UpsertComponent(service, null, newRecord, crawlConfigId)) result.Created++;
+                else result.Skipped++;
             }
         }
 

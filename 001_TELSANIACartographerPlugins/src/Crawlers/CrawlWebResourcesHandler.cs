@@ -124,8 +124,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                             friendlyName, sourceId, componentType, crawlConfigId, modifiedOn);
                         newRecord["vb_unique_name"] = CrawlHelper.Truncate(name, 450);
                         newRecord["vb_raw_metadata"] = rawContent;
-                        service.Create(newRecord);
-                        result.Created++;
+                        if (CrawlHelper.UpsertComponent(service, null, newRecord, crawlConfigId)) result.Created++;
+                        else result.Skipped++;
                     }
                 }
                 catch (Exception ex)

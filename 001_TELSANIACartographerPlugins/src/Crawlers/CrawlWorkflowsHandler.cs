@@ -129,8 +129,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         newEntity["vb_trigger_event"] = CrawlHelper.Truncate(triggerEvent, 200);
                         newEntity["vb_connectors_used"] = CrawlHelper.Truncate(connectorsUsed, 4000);
                         newEntity["vb_raw_metadata"] = rawMetadata;
-                        service.Create(newEntity);
-                        result.Created++;
+                        if (CrawlHelper.UpsertComponent(service, null, newEntity, crawlConfigId)) result.Created++;
+                        else result.Skipped++;
                     }
                 }
                 catch (Exception ex)

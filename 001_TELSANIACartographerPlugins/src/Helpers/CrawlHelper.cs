@@ -262,8 +262,9 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
         /// <summary>
         /// Upserts a component: creates new if it doesn't exist, updates if source date is newer.
         /// Creates are skipped once the license limit is hit during this crawl.
+        /// Returns whether the row was written.
         /// </summary>
-        public static void UpsertComponent(
+        public static bool UpsertComponent(
             IOrganizationService service, Entity existing, Entity newData, Guid crawlConfigId)
         {
             if (service == null) throw new ArgumentNullException("service");
@@ -272,7 +273,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
             if (existing == null)
             {
                 // Short-circuit: if limit already hit this execution, skip all remaining creates
-                if (_limitReached) return;
+                if (_limitReached) return false;
 
                 // Check license limit before creating (query cached once per execution)
                 if (_cachedLimit == LIMIT_NOT_CHECKED)
@@ -294,7 +295,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
                         // querying, even if records are removed meanwhile; updates of existing
                         // records still run.
                         _limitReached = true; // Bail immediately for all future calls this execution
-                        return;
+                        return false;
                     }
                 }
 
@@ -303,6 +304,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
                 newData["vb_crawled_on"] = DateTime.UtcNow;
                 newData["vb_crawl_status"] = new OptionSetValue(10001001); // Active
                 service.Create(newData);
+                return true;
             }
             else
             {
@@ -315,7 +317,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
                 if (existingModified.HasValue && newModified.HasValue && newModified.Value <= existingModified.Value)
                 {
                     // No change — skip
-                    return;
+                    return false;
                 }
 
                 var updateEntity = new Entity("vb_component", existing.Id);
@@ -329,6 +331,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
                 updateEntity["vb_crawled_on"] = DateTime.UtcNow;
                 updateEntity["vb_crawl_status"] = new OptionSetValue(10001001); // Active
                 service.Update(updateEntity);
+                return true;
             }
         }
 
