@@ -57,22 +57,20 @@ namespace TELSANIA.Plugins.Tests
             Assert.True(crawlConfig.Contains("vb_last_crawl_completed_on"));
         }
 
-        [Fact]
-        public void A_free_tier_crawl_writes_twenty_components_at_most_and_an_enterprise_crawl_writes_all()
+        [Theory]
+        [InlineData(TestOrganization.Free, 20)]
+        [InlineData(TestOrganization.Enterprise, 21)]
+        public void A_free_tier_crawl_writes_twenty_components_at_most_and_an_enterprise_crawl_writes_all(int tier, int written)
         {
-            foreach (var tierAndWritten in new[] { new[] { TestOrganization.Free, 20 }, new[] { TestOrganization.Enterprise, 21 } })
-            {
-                var t = new TestOrganization(tier: tierAndWritten[0]);
-                Guid solutionId = SampleSolution.Create(t.Org, "contoso_core");
-                foreach (var name in new[] { "a.js", "b.js", "c.js" })
-                    SampleSolution.Add(t.Org, solutionId, 61, new Entity("webresource") { ["name"] = name, ["webresourcetype"] = new OptionSetValue(3) });
+            var t = new TestOrganization(tier: tier);
+            Guid solutionId = SampleSolution.Create(t.Org, "contoso_core");
+            foreach (var name in new[] { "a.js", "b.js", "c.js" })
+                SampleSolution.Add(t.Org, solutionId, 61, new Entity("webresource") { ["name"] = name, ["webresourcetype"] = new OptionSetValue(3) });
 
-                var outputs = t.Run(new RunCrawlPlugin(), "CrawlConfigurationId", t.CrawlConfigId.ToString());
+            var outputs = t.Run(new RunCrawlPlugin(), "CrawlConfigurationId", t.CrawlConfigId.ToString());
 
-                int written = tierAndWritten[1];
-                Assert.Equal($"Crawl completed: 21 found, {written} created, 0 updated, {21 - written} skipped, 0 removed.", outputs["Message"]);
-                Assert.Equal(written, t.Org.Records("vb_component").Count);
-            }
+            Assert.Equal($"Crawl completed: 21 found, {written} created, 0 updated, {21 - written} skipped, 0 removed.", outputs["Message"]);
+            Assert.Equal(written, t.Org.Records("vb_component").Count);
         }
 
         [Fact]
