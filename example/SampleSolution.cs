@@ -29,7 +29,7 @@ namespace TELSANIA.Example
                 DisplayName = Label("Code"), MaxLength = 20,
                 RequiredLevel = new AttributeRequiredLevelManagedProperty(AttributeRequiredLevel.ApplicationRequired)
             }, "EntityLogicalName", "contoso_project"));
-            AddMetadata(org, solutionId, 3, new OneToManyRelationshipMetadata
+            AddMetadata(org, solutionId, 10, new OneToManyRelationshipMetadata
             {
                 MetadataId = Guid.NewGuid(), SchemaName = "contoso_account_project",
                 ReferencedEntity = "account", ReferencedAttribute = "accountid",

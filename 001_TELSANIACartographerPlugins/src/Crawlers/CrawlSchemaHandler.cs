@@ -249,8 +249,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             HashSet<string> foundSourceIds,
             CrawlResult result)
         {
-            // Type code 3 is the one used here for relationships.
-            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 3);
+            // Type code 10 (entity relationship) is the one a solution lists relationships under.
+            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 10);
             result.Found += componentIds.Count;
             trace.Trace("CrawlSchemaHandler: Found {0} relationship components.", componentIds.Count);
 
