@@ -372,7 +372,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         foreach (var option in optionSetMeta.Options)
                         {
                             string label = option.Label?.UserLocalizedLabel?.Label ?? "";
-                            optionEntries.Add(string.Format("{0}={1}", option.Value, EscapeJson(label)));
+                            optionEntries.Add(string.Format("{0}={1}", option.Value, label));
                         }
                         // Options are written as value=label pairs, for example 1=Red; 2=Blue. If
                         // an option has no user-localized label, its entry becomes "1=".
