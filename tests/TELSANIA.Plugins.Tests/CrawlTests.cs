@@ -171,15 +171,17 @@ namespace TELSANIA.Plugins.Tests
         }
 
         [Fact]
-        public void Canvas_app_type_one_is_a_custom_page_and_any_other_a_canvas_app()
+        public void Canvas_app_type_two_is_a_custom_page_and_any_other_a_canvas_app()
         {
             var apps = Crawl(t =>
             {
-                SampleSolution.Add(t.Org, Solution(t), 300, new Entity("canvasapp") { ["name"] = "contoso_page", ["canvasapptype"] = 1 });
+                SampleSolution.Add(t.Org, Solution(t), 300, new Entity("canvasapp") { ["name"] = "contoso_page", ["canvasapptype"] = 2 });
+                SampleSolution.Add(t.Org, Solution(t), 300, new Entity("canvasapp") { ["name"] = "contoso_library", ["canvasapptype"] = 1 });
                 SampleSolution.Add(t.Org, Solution(t), 300, new Entity("canvasapp") { ["name"] = "contoso_app" });
             });
 
             Assert.Equal(10001018, Type(apps["contoso_page"]));
+            Assert.Equal(10001019, Type(apps["contoso_library"]));
             Assert.Equal(10001019, Type(apps["contoso_app"]));
         }
 

@@ -174,10 +174,10 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                     // A missing canvasapptype becomes 0, which maps to a canvas app.
                     var canvasAppType = canvasApp.GetAttributeValue<int?>("canvasapptype") ?? 0;
 
-                    // Canvas app type 1 is stored as a custom page and every other value as a
-                    // canvas app. Both types are in managedTypes, so a change of kind updates the
-                    // row in place.
-                    var componentType = canvasAppType == 1 ? TypeCustomPage : TypeCanvasApp;
+                    // Canvas app type 2 (custom page) is stored as a custom page and every other
+                    // value, a component library (1) included, as a canvas app. Both types are in
+                    // managedTypes, so a change of kind updates the row in place.
+                    var componentType = canvasAppType == 2 ? TypeCustomPage : TypeCanvasApp;
 
                     var rawMetadata = BuildJsonMetadata(
                         "name", displayName,
