@@ -19,8 +19,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
         private const int SolutionComponentSystemForm = 60;
 
         private const int TypeMainForm = 10001012;
-        private const int TypeQuickView = 10001013;
-        private const int TypeCardForm = 10001014;
+        private const int TypeQuickCreate = 10001013;
+        private const int TypeQuickView = 10001014;
         private const int TypeView = 10001015;
         private const int TypeDashboard = 10001016;
         private const int TypeChart = 10001017;
@@ -41,7 +41,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             // Dashboards are included because system forms of type 0 are stored as TypeDashboard.
             // A type left out here would never be marked removed.
             int[] managedTypes = {
-                TypeMainForm, TypeQuickView, TypeCardForm,
+                TypeMainForm, TypeQuickCreate, TypeQuickView,
                 TypeDashboard, TypeView, TypeChart
             };
             // Existing rows are looked up by source id across all six types. MarkRemovedComponents
@@ -295,8 +295,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             switch (formType)
             {
                 case 2: return TypeMainForm;
-                case 7: return TypeQuickView;
-                case 6: return TypeCardForm;
+                case 7: return TypeQuickCreate;
+                case 6: return TypeQuickView;
                 case 0: return TypeDashboard;
                 default: return -1;                          // Skip other types
             }

@@ -151,19 +151,20 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
 
         // ---------------------------------------------------------------
         // Category mapping:
-        // 0=Workflow, 2=Action, 3=BusinessRule, 4=Dialog, 5=CloudFlow, 6=ModernFlow
+        // 0=Workflow, 1=Dialog, 2=BusinessRule, 3=Action, 4=BusinessProcessFlow, 5=CloudFlow,
+        // 6=DesktopFlow
         // ---------------------------------------------------------------
         private static int MapCategoryToComponentType(int category, int type, string clientData)
         {
-            // Category 1 and any unknown value fall to the default and are catalogued as a classic
-            // workflow.
+            // Category 1 (dialog) and any unknown value fall to the default and are catalogued as
+            // a classic workflow.
             switch (category)
             {
                 case 0: return 10001006;  // .Workflow
-                case 2: return 10001005;  // .Action
-                case 3: return 10001007;  // .Business Rule
-                case 4: return 10001023;  // .Dialog
-                case 6: return 10001024;  // .Modern Flow (Classic WF category 6)
+                case 2: return 10001005;  // .Business Rule
+                case 3: return 10001007;  // .Action
+                case 4: return 10001023;  // .Business Process Flow
+                case 6: return 10001024;  // .Desktop Flow
                 case 5:
                     // Cloud flows (category 5) need further classification
                     return ClassifyCloudFlowType(type, clientData);
