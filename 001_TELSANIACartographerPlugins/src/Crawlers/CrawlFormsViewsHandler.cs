@@ -67,7 +67,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
         }
 
         /// <summary>
-        /// Processes system form components (component type 60), mapping to main form, quick view form, card form, or dashboard.
+        /// Processes system form components (component type 60), mapping to main form, quick create form, quick view form, or dashboard.
         /// </summary>
         private static void ProcessSystemForms(IOrganizationService service, ITracingService trace, Guid solutionId,
             Guid crawlConfigId, Dictionary<string, Entity> existing, HashSet<string> foundSourceIds, CrawlResult result)
