@@ -60,7 +60,7 @@ namespace TELSANIA.Cartographer.Plugins.Actions
                                ?? crawlConfig.GetAttributeValue<string>("vb_solution_unique_name")
                                ?? "Export";
 
-            // ─── Query All CrawlBase Components ──────────────────────────
+            // ─── Query All Components ────────────────────────────────────
             var components = QueryAllComponents(ctx.Service, crawlConfigId);
             // The count excludes components whose crawl status is Removed.
             ctx.Trace($"Found {components.Count} components to export.");
@@ -103,7 +103,7 @@ namespace TELSANIA.Cartographer.Plugins.Actions
             ctx.Trace($"ExportComponentsPlugin: Export completed. File: {fileName}");
         }
 
-        /// <summary>Queries all non-removed CrawlBase records for the given CrawlConfiguration.</summary>
+        /// <summary>Queries all non-removed vb_component records for the given CrawlConfiguration.</summary>
         private static List<Entity> QueryAllComponents(IOrganizationService service, Guid crawlConfigId)
         {
             // Accumulates every page; memory grows with the number of components in the

@@ -142,7 +142,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                 }
             }
 
-            // DEC-016 Phase 3: mark components not seen in this crawl as removed.
+            // Mark components not seen in this crawl as removed.
             result.Removed = CrawlHelper.MarkRemovedComponents(service, existingComponents, processedIds);
 
             trace.Trace($"CrawlWorkflowsHandler: Complete. Found={result.Found}, Created={result.Created}, Updated={result.Updated}, Skipped={result.Skipped}, Removed={result.Removed}");
