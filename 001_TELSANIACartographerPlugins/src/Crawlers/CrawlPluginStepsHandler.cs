@@ -25,8 +25,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             var result = new CrawlResult();
             trace.Trace("CrawlPluginStepsHandler: Starting plugin step crawl.");
 
-            // 92 = solution component type of sdkmessageprocessingstep
-            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 92);
+            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, Constants.SolutionComponentType.SdkMessageProcessingStep);
             result.Found = componentIds.Count;
             trace.Trace($"CrawlPluginStepsHandler: Found {componentIds.Count} plugin step components.");
 
@@ -35,9 +34,9 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             if (componentIds.Count == 0)
                 return result;
 
-            // Existing components are keyed by step id string; 10001001 is the component type used
-            // for steps both here and on create.
-            var existing = CrawlHelper.GetExistingComponents(service, crawlConfigId, 10001001);
+            // Existing components are keyed by step id string; PluginStep is the component type
+            // used for steps both here and on create.
+            var existing = CrawlHelper.GetExistingComponents(service, crawlConfigId, Constants.ComponentType.PluginStep);
             var currentKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var stepId in componentIds)
@@ -142,7 +141,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         update["vb_execution_stage"] = new OptionSetValue(executionStage);
                         // The status is reset on update, so a row marked removed earlier comes
                         // back when its step reappears.
-                        update["vb_crawl_status"] = new OptionSetValue(10001001);
+                        update["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Crawled);
                         update["vb_crawled_on"] = DateTime.UtcNow;
                         // A null modifiedon leaves the stored source date as it was rather than
                         // clearing it.
@@ -160,7 +159,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         var comp = CrawlHelper.CreateComponentRecord(
                             stepName,
                             key,
-                            10001001,
+                            Constants.ComponentType.PluginStep,
                             crawlConfigId,
                             modifiedOn);
 
@@ -194,8 +193,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
         }
 
         /// <summary>
-        /// Async mode wins over stage, so async PostOperation (mode 1, stage 40) maps to 10001003,
-        /// not 10001002. Any other stage, e.g. 0, maps to 10001004.
+        /// Async mode wins over stage, so async PostOperation (mode 1, stage 40) maps to Async,
+        /// not PostOperation. Any other stage, e.g. 0, maps to NA.
         /// </summary>
         private static int MapExecutionStage(int stage, int mode)
         {
@@ -203,14 +202,14 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             // mode: 0=Sync, 1=Async
             // Handle async first
             if (mode == 1)
-                return 10001003;
+                return Constants.ExecutionStage.Async;
 
             switch (stage)
             {
-                case 10: return 10001000;
-                case 20: return 10001001;
-                case 40: return 10001002;
-                default: return 10001004;
+                case 10: return Constants.ExecutionStage.PreValidation;
+                case 20: return Constants.ExecutionStage.PreOperation;
+                case 40: return Constants.ExecutionStage.PostOperation;
+                default: return Constants.ExecutionStage.NA;
             }
         }
 

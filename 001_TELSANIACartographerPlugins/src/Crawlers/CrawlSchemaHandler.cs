@@ -31,10 +31,10 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
 
             // Get all existing components for this crawl config for upsert detection
             int[] schemaTypeCodes = {
-                10001028, // Entity
-                10001029, // Attribute
-                10001030, // Relationship
-                10001031  // Global option set
+                Constants.ComponentType.TableEntity,
+                Constants.ComponentType.ColumnField,
+                Constants.ComponentType.Relationship,
+                Constants.ComponentType.OptionSetGlobal
             };
             // Records already stored for this crawl config with any of the four schema type codes.
             // Whatever is left unmatched after every pass may be marked removed.
@@ -71,9 +71,9 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             HashSet<string> foundSourceIds,
             CrawlResult result)
         {
-            // Type code 1 is the one used here for tables. Every id returned adds to Found, so
-            // Found equals Created + Updated + Skipped for this pass.
-            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 1);
+            // Every id returned adds to Found, so Found equals Created + Updated + Skipped for
+            // this pass.
+            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, Constants.SolutionComponentType.Entity);
             result.Found += componentIds.Count;
             trace.Trace("CrawlSchemaHandler: Found {0} entity (table) components.", componentIds.Count);
 
@@ -127,16 +127,16 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         update["vb_unique_name"] = CrawlHelper.Truncate(logicalName, 450);
                         update["vb_entity_logical_name"] = CrawlHelper.Truncate(logicalName, 200);
                         update["vb_raw_metadata"] = jsonMeta;
-                        // Refreshed records get status 10001001 and a new UTC crawl time. New
+                        // Refreshed records get the Crawled status and a new UTC crawl time. New
                         // records get theirs from CreateComponentRecord.
-                        update["vb_crawl_status"] = new OptionSetValue(10001001);
+                        update["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Crawled);
                         update["vb_crawled_on"] = DateTime.UtcNow;
                         service.Update(update);
                         result.Updated++;
                     }
                     else
                     {
-                        var newRecord = CrawlHelper.CreateComponentRecord(displayName, sourceComponentId, 10001028, crawlConfigId);
+                        var newRecord = CrawlHelper.CreateComponentRecord(displayName, sourceComponentId, Constants.ComponentType.TableEntity, crawlConfigId);
                         newRecord["vb_unique_name"] = CrawlHelper.Truncate(logicalName, 450);
                         newRecord["vb_entity_logical_name"] = CrawlHelper.Truncate(logicalName, 200);
                         newRecord["vb_raw_metadata"] = jsonMeta;
@@ -161,8 +161,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             HashSet<string> foundSourceIds,
             CrawlResult result)
         {
-            // Type code 2 is the one used here for columns.
-            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 2);
+            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, Constants.SolutionComponentType.Attribute);
             result.Found += componentIds.Count;
             trace.Trace("CrawlSchemaHandler: Found {0} attribute (column) components.", componentIds.Count);
 
@@ -217,14 +216,14 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         update["vb_unique_name"] = CrawlHelper.Truncate(logicalName, 450);
                         update["vb_entity_logical_name"] = CrawlHelper.Truncate(entityLogicalName, 200);
                         update["vb_raw_metadata"] = jsonMeta;
-                        update["vb_crawl_status"] = new OptionSetValue(10001001);
+                        update["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Crawled);
                         update["vb_crawled_on"] = DateTime.UtcNow;
                         service.Update(update);
                         result.Updated++;
                     }
                     else
                     {
-                        var newRecord = CrawlHelper.CreateComponentRecord(componentName, sourceComponentId, 10001029, crawlConfigId);
+                        var newRecord = CrawlHelper.CreateComponentRecord(componentName, sourceComponentId, Constants.ComponentType.ColumnField, crawlConfigId);
                         newRecord["vb_unique_name"] = CrawlHelper.Truncate(logicalName, 450);
                         newRecord["vb_entity_logical_name"] = CrawlHelper.Truncate(entityLogicalName, 200);
                         newRecord["vb_raw_metadata"] = jsonMeta;
@@ -287,7 +286,6 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         refdEntity = m2m.Entity2LogicalName;
                     }
 
-                    string componentName = schemaName;
                     // The entity link falls back to the referencing side when the referenced side
                     // is empty.
                     string primaryEntity = !string.IsNullOrEmpty(refEntity) ? refEntity : refdEntity;
@@ -304,18 +302,18 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                     if (existing.TryGetValue(sourceComponentId, out var existingRecord))
                     {
                         var update = new Entity("vb_component", existingRecord.Id);
-                        update["vb_name"] = CrawlHelper.TruncateName(componentName);
+                        update["vb_name"] = CrawlHelper.TruncateName(schemaName);
                         update["vb_unique_name"] = CrawlHelper.Truncate(schemaName, 450);
                         update["vb_entity_logical_name"] = CrawlHelper.Truncate(primaryEntity, 200);
                         update["vb_raw_metadata"] = jsonMeta;
-                        update["vb_crawl_status"] = new OptionSetValue(10001001);
+                        update["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Crawled);
                         update["vb_crawled_on"] = DateTime.UtcNow;
                         service.Update(update);
                         result.Updated++;
                     }
                     else
                     {
-                        var newRecord = CrawlHelper.CreateComponentRecord(componentName, sourceComponentId, 10001030, crawlConfigId);
+                        var newRecord = CrawlHelper.CreateComponentRecord(schemaName, sourceComponentId, Constants.ComponentType.Relationship, crawlConfigId);
                         newRecord["vb_unique_name"] = CrawlHelper.Truncate(schemaName, 450);
                         newRecord["vb_entity_logical_name"] = CrawlHelper.Truncate(primaryEntity, 200);
                         newRecord["vb_raw_metadata"] = jsonMeta;
@@ -340,8 +338,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             HashSet<string> foundSourceIds,
             CrawlResult result)
         {
-            // Type code 9 is the one used here for global option sets.
-            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 9);
+            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, Constants.SolutionComponentType.OptionSet);
             result.Found += componentIds.Count;
             trace.Trace("CrawlSchemaHandler: Found {0} global option set components.", componentIds.Count);
 
@@ -397,14 +394,14 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         update["vb_name"] = CrawlHelper.TruncateName(name);
                         update["vb_unique_name"] = CrawlHelper.Truncate(schemaName, 450);
                         update["vb_raw_metadata"] = jsonMeta;
-                        update["vb_crawl_status"] = new OptionSetValue(10001001);
+                        update["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Crawled);
                         update["vb_crawled_on"] = DateTime.UtcNow;
                         service.Update(update);
                         result.Updated++;
                     }
                     else
                     {
-                        var newRecord = CrawlHelper.CreateComponentRecord(name, sourceComponentId, 10001031, crawlConfigId);
+                        var newRecord = CrawlHelper.CreateComponentRecord(name, sourceComponentId, Constants.ComponentType.OptionSetGlobal, crawlConfigId);
                         newRecord["vb_unique_name"] = CrawlHelper.Truncate(schemaName, 450);
                         newRecord["vb_raw_metadata"] = jsonMeta;
                         if (CrawlHelper.UpsertComponent(service, null, newRecord, crawlConfigId)) result.Created++;

@@ -30,10 +30,10 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             // type passed to CreateOrUpdateComponent in its Process method, or those entries are
             // never loaded as existing and get created again on every crawl.
             int[] componentTypes = new int[] {
-                10001022,
-                10001025,
-                10001026,
-                10001027
+                Constants.ComponentType.SecurityRole,
+                Constants.ComponentType.ConnectionReference,
+                Constants.ComponentType.EnvironmentVariable,
+                Constants.ComponentType.CustomConnector
             };
             // Keyed by source id. Loaded once so that each Process method can tell a create from
             // an update without a catalog query per component.
@@ -61,8 +61,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             Dictionary<string, Entity> existing, HashSet<string> foundSourceIds,
             CrawlResult result)
         {
-            // Solution component type 20 is a security role.
-            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 20);
+            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, Constants.SolutionComponentType.Role);
             result.Found += componentIds.Count;
             trace.Trace("CrawlSecurityHandler: Found {0} security role components.", componentIds.Count);
 
@@ -113,7 +112,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                     );
 
                     CreateOrUpdateComponent(service, existing, sourceId, name,
-                        10001022, crawlConfigId,
+                        Constants.ComponentType.SecurityRole, crawlConfigId,
                         modifiedOn, null, rawMetadata, isManaged, result);
                 }
                 catch (Exception ex)
@@ -130,8 +129,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             Dictionary<string, Entity> existing, HashSet<string> foundSourceIds,
             CrawlResult result)
         {
-            // Solution component type 10067 is a connection reference.
-            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 10067);
+            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, Constants.SolutionComponentType.ConnectionReference);
             result.Found += componentIds.Count;
             trace.Trace("CrawlSecurityHandler: Found {0} connection reference components.", componentIds.Count);
 
@@ -191,7 +189,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                     );
 
                     CreateOrUpdateComponent(service, existing, sourceId, name,
-                        10001025, crawlConfigId,
+                        Constants.ComponentType.ConnectionReference, crawlConfigId,
                         modifiedOn, logicalName, rawMetadata, false, result);
                 }
                 catch (Exception ex)
@@ -208,8 +206,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             Dictionary<string, Entity> existing, HashSet<string> foundSourceIds,
             CrawlResult result)
         {
-            // Solution component type 380 is an environment variable definition.
-            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 380);
+            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, Constants.SolutionComponentType.EnvironmentVariableDefinition);
             result.Found += componentIds.Count;
             trace.Trace("CrawlSecurityHandler: Found {0} environment variable components.", componentIds.Count);
 
@@ -261,7 +258,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                     );
 
                     CreateOrUpdateComponent(service, existing, sourceId, name,
-                        10001026, crawlConfigId,
+                        Constants.ComponentType.EnvironmentVariable, crawlConfigId,
                         modifiedOn, schemaName, rawMetadata, false, result);
                 }
                 catch (Exception ex)
@@ -278,8 +275,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             Dictionary<string, Entity> existing, HashSet<string> foundSourceIds,
             CrawlResult result)
         {
-            // Solution component type 371 is a custom connector.
-            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 371);
+            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, Constants.SolutionComponentType.Connector);
             result.Found += componentIds.Count;
             trace.Trace("CrawlSecurityHandler: Found {0} custom connector components.", componentIds.Count);
 
@@ -325,7 +321,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                     );
 
                     CreateOrUpdateComponent(service, existing, sourceId, name,
-                        10001027, crawlConfigId,
+                        Constants.ComponentType.CustomConnector, crawlConfigId,
                         modifiedOn, connName, rawMetadata, false, result);
                 }
                 catch (Exception ex)
@@ -387,7 +383,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                 update["vb_is_managed"] = isManaged;
                 // Resets the crawl status on every update, since a later MarkRemovedComponents
                 // pass may have changed it earlier.
-                update["vb_crawl_status"] = new OptionSetValue(10001001);
+                update["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Crawled);
                 update["vb_crawled_on"] = DateTime.UtcNow;
                 // A null source date leaves the stored date as it was, rather than writing null.
                 if (modifiedOn.HasValue) update["vb_source_modified_on"] = modifiedOn.Value;

@@ -25,8 +25,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             var result = new CrawlResult();
             trace.Trace("CrawlWebResourcesHandler: Starting web resource crawl.");
 
-            // Solution component type 61 is a web resource.
-            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 61);
+            var componentIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, Constants.SolutionComponentType.WebResource);
             result.Found = componentIds.Count;
             trace.Trace("CrawlWebResourcesHandler: Found {0} web resource components.", componentIds.Count);
 
@@ -36,7 +35,12 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
 
             // These must stay equal to the three values MapWebResourceType returns, so that
             // existing entries of each indexed kind are found.
-            int[] webResourceTypes = new int[] { 10001009, 10001010, 10001011 };
+            int[] webResourceTypes = new int[]
+            {
+                Constants.ComponentType.JavaScriptWebResource,
+                Constants.ComponentType.HtmlWebResource,
+                Constants.ComponentType.CssWebResource
+            };
             var existing = CrawlHelper.GetExistingComponents(service, crawlConfigId, webResourceTypes);
             var foundSourceIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -111,7 +115,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         // The raw metadata holds the decoded file text, possibly shortened, rather
                         // than JSON. It can be null when the content is empty or not valid base64.
                         update["vb_raw_metadata"] = rawContent;
-                        update["vb_crawl_status"] = new OptionSetValue(10001001);
+                        update["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Crawled);
                         update["vb_crawled_on"] = DateTime.UtcNow;
                         // A null source date keeps the stored value.
                         if (modifiedOn.HasValue) update["vb_source_modified_on"] = modifiedOn.Value;
@@ -149,9 +153,9 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
         {
             switch (wrType)
             {
-                case 3: return 10001009;
-                case 1: return 10001010;
-                case 2: return 10001011;
+                case 3: return Constants.ComponentType.JavaScriptWebResource;
+                case 1: return Constants.ComponentType.HtmlWebResource;
+                case 2: return Constants.ComponentType.CssWebResource;
                 default: return -1; // not indexed
             }
         }
@@ -170,7 +174,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                 string text = Encoding.UTF8.GetString(bytes);
 
                 // Truncate very large JS files to avoid storage/index issues
-                if (componentType == 10001009 && text.Length > 12000)
+                if (componentType == Constants.ComponentType.JavaScriptWebResource && text.Length > 12000)
                 {
                     text = text.Substring(0, 9000) + "\n\n... [truncated " + (text.Length - 11000) + " characters] ...\n\n"
                          + text.Substring(text.Length - 2000);

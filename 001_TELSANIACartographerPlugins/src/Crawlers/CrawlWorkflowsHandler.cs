@@ -14,8 +14,8 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             var result = new CrawlResult();
             trace.Trace("CrawlWorkflowsHandler: Starting workflow crawl.");
 
-            // 1. Get workflow IDs from solution components (type 29 = Workflow)
-            var workflowIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, 29);
+            // 1. Get workflow IDs from solution components
+            var workflowIds = CrawlHelper.GetSolutionComponentIds(service, solutionId, Constants.SolutionComponentType.Workflow);
             result.Found = workflowIds.Count;
             trace.Trace("CrawlWorkflowsHandler: Found {0} workflow components.", workflowIds.Count);
 
@@ -25,7 +25,13 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                 return result;
 
             // 2. Load existing components for dedupe
-            var compTypeValues = new[] { 10001006, 10001005, 10001007, 10001023, 10001002, 10001003, 10001004, 10001024 };
+            var compTypeValues = new[]
+            {
+                Constants.ComponentType.ClassicWorkflow, Constants.ComponentType.BusinessRule,
+                Constants.ComponentType.CustomAction, Constants.ComponentType.BusinessProcessFlow,
+                Constants.ComponentType.CloudFlowAutomated, Constants.ComponentType.CloudFlowScheduled,
+                Constants.ComponentType.CloudFlowInstant, Constants.ComponentType.DesktopFlow
+            };
             var existingComponents = CrawlHelper.GetExistingComponents(service, crawlConfigId, compTypeValues);
             var processedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -115,7 +121,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         updateEntity["vb_raw_metadata"] = rawMetadata;
                         // The crawl status and timestamp are set explicitly on update; new records
                         // get theirs from the shared record builder.
-                        updateEntity["vb_crawl_status"] = new OptionSetValue(10001001);
+                        updateEntity["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Crawled);
                         updateEntity["vb_crawled_on"] = DateTime.UtcNow;
                         if (modifiedOn.HasValue)
                             updateEntity["vb_source_modified_on"] = modifiedOn.Value;
@@ -160,16 +166,16 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             // a classic workflow.
             switch (category)
             {
-                case 0: return 10001006;  // .Workflow
-                case 2: return 10001005;  // .Business Rule
-                case 3: return 10001007;  // .Action
-                case 4: return 10001023;  // .Business Process Flow
-                case 6: return 10001024;  // .Desktop Flow
+                case 0: return Constants.ComponentType.ClassicWorkflow;
+                case 2: return Constants.ComponentType.BusinessRule;
+                case 3: return Constants.ComponentType.CustomAction;
+                case 4: return Constants.ComponentType.BusinessProcessFlow;
+                case 6: return Constants.ComponentType.DesktopFlow;
                 case 5:
                     // Cloud flows (category 5) need further classification
                     return ClassifyCloudFlowType(type, clientData);
                 default:
-                    return 10001006; // default to .Workflow
+                    return Constants.ComponentType.ClassicWorkflow;
             }
         }
 
@@ -207,9 +213,9 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                                             // falls through to the generic cloud flow value below.
                                             string triggerType = triggerObj["type"]?.ToString()?.ToLowerInvariant();
                                             if (triggerType == "recurrence")
-                                                return 10001003;  // .Scheduled Flow
+                                                return Constants.ComponentType.CloudFlowScheduled;
                                             if (triggerType == "request")
-                                                return 10001004;  // .Instant Flow
+                                                return Constants.ComponentType.CloudFlowInstant;
                                         }
                                     }
                                 }
@@ -219,7 +225,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                 }
                 catch { }
             }
-            return 10001002; // .Cloud Flow
+            return Constants.ComponentType.CloudFlowAutomated;
         }
 
         // ---------------------------------------------------------------

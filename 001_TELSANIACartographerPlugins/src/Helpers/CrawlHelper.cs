@@ -302,7 +302,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
                 // Stamp on new records
                 newData["vb_crawlconfiguration"] = new EntityReference("vb_crawlconfiguration", crawlConfigId);
                 newData["vb_crawled_on"] = DateTime.UtcNow;
-                newData["vb_crawl_status"] = new OptionSetValue(10001001); // Active
+                newData["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Crawled);
                 service.Create(newData);
                 return true;
             }
@@ -329,7 +329,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
                     updateEntity[attr.Key] = attr.Value;
                 }
                 updateEntity["vb_crawled_on"] = DateTime.UtcNow;
-                updateEntity["vb_crawl_status"] = new OptionSetValue(10001001); // Active
+                updateEntity["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Crawled);
                 service.Update(updateEntity);
                 return true;
             }
@@ -347,7 +347,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
             entity["vb_source_id"] = sourceId;
             entity["vb_component_type"] = new OptionSetValue(componentType);
             entity["vb_crawlconfiguration"] = new EntityReference("vb_crawlconfiguration", crawlConfigId);
-            entity["vb_crawl_status"] = new OptionSetValue(10001001); // Active
+            entity["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Crawled);
             entity["vb_crawled_on"] = DateTime.UtcNow;
 
             if (sourceModifiedOn.HasValue)
@@ -391,7 +391,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
                     {
                         new ConditionExpression("vb_crawlconfiguration", ConditionOperator.Equal, crawlConfigId),
                         new ConditionExpression("vb_component_type", ConditionOperator.Equal, componentType),
-                        new ConditionExpression("vb_crawl_status", ConditionOperator.NotEqual, 10001004) // Not already Removed
+                        new ConditionExpression("vb_crawl_status", ConditionOperator.NotEqual, Constants.CompCrawlStatus.Removed)
                     }
                 }
             };
@@ -409,7 +409,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
                 if (!activeSourceIds.Contains(sourceId))
                 {
                     var update = new Entity("vb_component", entity.Id);
-                    update["vb_crawl_status"] = new OptionSetValue(10001004); // Removed
+                    update["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Removed);
                     update["vb_crawled_on"] = DateTime.UtcNow;
                     service.Update(update);
                 }
@@ -436,11 +436,11 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
                     var currentStatus = kvp.Value.GetAttributeValue<OptionSetValue>("vb_crawl_status");
                     // Already-removed records are not rewritten or counted, so the returned count
                     // covers only this run's changes.
-                    if (currentStatus != null && currentStatus.Value == 10001004) // Removed
+                    if (currentStatus != null && currentStatus.Value == Constants.CompCrawlStatus.Removed)
                         continue;
 
                     var update = new Entity("vb_component", kvp.Value.Id);
-                    update["vb_crawl_status"] = new OptionSetValue(10001004); // Removed
+                    update["vb_crawl_status"] = new OptionSetValue(Constants.CompCrawlStatus.Removed);
                     update["vb_crawled_on"] = DateTime.UtcNow;
                     service.Update(update);
                     removed++;
@@ -461,7 +461,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
             {
                 ["vb_crawlconfiguration"] = new EntityReference("vb_crawlconfiguration", crawlConfigId),
                 ["vb_crawl_started_on"] = DateTime.UtcNow,
-                ["vb_status"] = new OptionSetValue(10001000), // In Progress
+                ["vb_status"] = new OptionSetValue(Constants.CrawlLogStatus.Running),
                 ["vb_total_components_found"] = 0,
                 ["vb_components_created"] = 0,
                 ["vb_components_updated"] = 0,
@@ -496,7 +496,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
                 ["vb_components_skipped"] = skipped,
                 ["vb_components_removed"] = removed,
                 ["vb_ai_summaries_generated"] = aiSummaries,
-                ["vb_status"] = new OptionSetValue(success ? 10001001 : 10001002) // Completed or Failed
+                ["vb_status"] = new OptionSetValue(success ? Constants.CrawlLogStatus.Completed : Constants.CrawlLogStatus.Failed)
             };
 
             // Error details are written only when present, so a successful run leaves any earlier
