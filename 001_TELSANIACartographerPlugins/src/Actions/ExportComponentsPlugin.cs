@@ -126,7 +126,7 @@ namespace TELSANIA.Cartographer.Plugins.Actions
                     Conditions =
                     {
                         new ConditionExpression("vb_crawlconfiguration", ConditionOperator.Equal, crawlConfigId),
-                        new ConditionExpression("vb_crawl_status", ConditionOperator.NotEqual, 10001004), // not Removed
+                        new ConditionExpression("vb_crawl_status", ConditionOperator.NotEqual, Constants.CompCrawlStatus.Removed),
                     }
                 },
                 Orders =
@@ -247,40 +247,40 @@ namespace TELSANIA.Cartographer.Plugins.Actions
         /// </summary>
         private static string GetComponentTypeName(int value) => value switch
         {
-            10001001 => "Plugin Step",
-            10001002 => "Cloud Flow (Automated)",
-            10001003 => "Cloud Flow (Scheduled)",
-            10001004 => "Cloud Flow (Instant)",
-            10001005 => "Business Rule",
-            10001006 => "Classic Workflow",
-            10001007 => "Custom Action",
-            10001008 => "Custom API",
-            10001009 => "JavaScript",
-            10001010 => "HTML Web Resource",
-            10001011 => "CSS Web Resource",
-            10001012 => "Main Form",
-            10001013 => "Quick Create Form",
-            10001014 => "Quick View Form",
-            10001015 => "System View",
-            10001016 => "System Dashboard",
-            10001017 => "Chart",
-            10001018 => "Custom Page",
-            10001019 => "Canvas App",
-            10001020 => "Model-Driven App",
-            10001021 => "Site Map",
-            10001022 => "Security Role",
-            10001023 => "Business Process Flow",
-            10001024 => "Desktop Flow",
-            10001025 => "Connection Reference",
-            10001026 => "Environment Variable",
-            10001027 => "Custom Connector",
-            10001028 => "Table (Entity)",
-            10001029 => "Column (Field)",
-            10001030 => "Relationship",
-            10001031 => "Global Option Set",
-            10001032 => "Ribbon / Command Bar",
-            10001033 => "Other",
-            _        => "Unknown",
+            Constants.ComponentType.PluginStep => "Plugin Step",
+            Constants.ComponentType.CloudFlowAutomated => "Cloud Flow (Automated)",
+            Constants.ComponentType.CloudFlowScheduled => "Cloud Flow (Scheduled)",
+            Constants.ComponentType.CloudFlowInstant => "Cloud Flow (Instant)",
+            Constants.ComponentType.BusinessRule => "Business Rule",
+            Constants.ComponentType.ClassicWorkflow => "Classic Workflow",
+            Constants.ComponentType.CustomAction => "Custom Action",
+            Constants.ComponentType.CustomApi => "Custom API",
+            Constants.ComponentType.JavaScriptWebResource => "JavaScript",
+            Constants.ComponentType.HtmlWebResource => "HTML Web Resource",
+            Constants.ComponentType.CssWebResource => "CSS Web Resource",
+            Constants.ComponentType.EntityFormMain => "Main Form",
+            Constants.ComponentType.EntityFormQuickCreate => "Quick Create Form",
+            Constants.ComponentType.EntityFormQuickView => "Quick View Form",
+            Constants.ComponentType.EntityViewSystem => "System View",
+            Constants.ComponentType.DashboardSystem => "System Dashboard",
+            Constants.ComponentType.Chart => "Chart",
+            Constants.ComponentType.CustomPage => "Custom Page",
+            Constants.ComponentType.CanvasApp => "Canvas App",
+            Constants.ComponentType.ModelDrivenApp => "Model-Driven App",
+            Constants.ComponentType.SiteMap => "Site Map",
+            Constants.ComponentType.SecurityRole => "Security Role",
+            Constants.ComponentType.BusinessProcessFlow => "Business Process Flow",
+            Constants.ComponentType.DesktopFlow => "Desktop Flow",
+            Constants.ComponentType.ConnectionReference => "Connection Reference",
+            Constants.ComponentType.EnvironmentVariable => "Environment Variable",
+            Constants.ComponentType.CustomConnector => "Custom Connector",
+            Constants.ComponentType.TableEntity => "Table (Entity)",
+            Constants.ComponentType.ColumnField => "Column (Field)",
+            Constants.ComponentType.Relationship => "Relationship",
+            Constants.ComponentType.OptionSetGlobal => "Global Option Set",
+            Constants.ComponentType.RibbonCommandBar => "Ribbon / Command Bar",
+            Constants.ComponentType.Other => "Other",
+            _ => "Unknown",
         };
 
         /// <summary>
@@ -289,12 +289,12 @@ namespace TELSANIA.Cartographer.Plugins.Actions
         /// </summary>
         private static string GetExecutionStageName(int value) => value switch
         {
-            10001000 => "Pre-Validation",
-            10001001 => "Pre-Operation",
-            10001002 => "Post-Operation",
-            10001003 => "Async",
-            10001004 => "N/A",
-            _        => string.Empty,
+            Constants.ExecutionStage.PreValidation => "Pre-Validation",
+            Constants.ExecutionStage.PreOperation => "Pre-Operation",
+            Constants.ExecutionStage.PostOperation => "Post-Operation",
+            Constants.ExecutionStage.Async => "Async",
+            Constants.ExecutionStage.NA => "N/A",
+            _ => string.Empty,
         };
     }
 }

@@ -60,8 +60,8 @@ namespace TELSANIA.Cartographer.Plugins.Actions
             string trigger            = component.GetAttributeValue<string>("vb_trigger_event")          ?? string.Empty;
             string rawMetadata        = component.GetAttributeValue<string>("vb_raw_metadata")          ?? string.Empty;
 
-            // Type labels come from this file's own table, which names 10001009 "JavaScript Web
-            // Resource"; the export shows "JavaScript".
+            // Type labels come from this file's own table, which names a JavaScript web resource
+            // "JavaScript Web Resource"; the export shows "JavaScript".
             string componentTypeName  = GetComponentTypeName(componentType?.Value ?? 0);
 
             // ─── Call AI ──────────────────────────────────────────────────
@@ -111,9 +111,9 @@ namespace TELSANIA.Cartographer.Plugins.Actions
             // drift apart.
             update["vb_ai_summary"]              = summary;
             update["vb_ai_summary_generated_on"] = DateTime.UtcNow;
-            // Marks the component as AI-summarized; ExportComponentsPlugin skips only status
-            // 10001004.
-            update["vb_crawl_status"]            = new OptionSetValue(10001002); // AI Done
+            // Marks the component as AI-summarized; ExportComponentsPlugin skips only the Removed
+            // status.
+            update["vb_crawl_status"]            = new OptionSetValue(Constants.CompCrawlStatus.AiSummarized);
             ctx.Service.Update(update);
 
             // ─── Log Analytics (AI Summary action) ────────────────────────
@@ -134,40 +134,40 @@ namespace TELSANIA.Cartographer.Plugins.Actions
 
         private static string GetComponentTypeName(int value) => value switch
         {
-            10001001 => "Plugin Step",
-            10001002 => "Cloud Flow (Automated)",
-            10001003 => "Cloud Flow (Scheduled)",
-            10001004 => "Cloud Flow (Instant)",
-            10001005 => "Business Rule",
-            10001006 => "Classic Workflow",
-            10001007 => "Custom Action",
-            10001008 => "Custom API",
-            10001009 => "JavaScript Web Resource",
-            10001010 => "HTML Web Resource",
-            10001011 => "CSS Web Resource",
-            10001012 => "Main Form",
-            10001013 => "Quick Create Form",
-            10001014 => "Quick View Form",
-            10001015 => "System View",
-            10001016 => "System Dashboard",
-            10001017 => "Chart",
-            10001018 => "Custom Page",
-            10001019 => "Canvas App",
-            10001020 => "Model-Driven App",
-            10001021 => "Site Map",
-            10001022 => "Security Role",
-            10001023 => "Business Process Flow",
-            10001024 => "Desktop Flow",
-            10001025 => "Connection Reference",
-            10001026 => "Environment Variable",
-            10001027 => "Custom Connector",
-            10001028 => "Table (Entity)",
-            10001029 => "Column (Field)",
-            10001030 => "Relationship",
-            10001031 => "Global Option Set",
-            10001032 => "Ribbon / Command Bar",
-            10001033 => "Other",
-            _        => "Unknown",
+            Constants.ComponentType.PluginStep => "Plugin Step",
+            Constants.ComponentType.CloudFlowAutomated => "Cloud Flow (Automated)",
+            Constants.ComponentType.CloudFlowScheduled => "Cloud Flow (Scheduled)",
+            Constants.ComponentType.CloudFlowInstant => "Cloud Flow (Instant)",
+            Constants.ComponentType.BusinessRule => "Business Rule",
+            Constants.ComponentType.ClassicWorkflow => "Classic Workflow",
+            Constants.ComponentType.CustomAction => "Custom Action",
+            Constants.ComponentType.CustomApi => "Custom API",
+            Constants.ComponentType.JavaScriptWebResource => "JavaScript Web Resource",
+            Constants.ComponentType.HtmlWebResource => "HTML Web Resource",
+            Constants.ComponentType.CssWebResource => "CSS Web Resource",
+            Constants.ComponentType.EntityFormMain => "Main Form",
+            Constants.ComponentType.EntityFormQuickCreate => "Quick Create Form",
+            Constants.ComponentType.EntityFormQuickView => "Quick View Form",
+            Constants.ComponentType.EntityViewSystem => "System View",
+            Constants.ComponentType.DashboardSystem => "System Dashboard",
+            Constants.ComponentType.Chart => "Chart",
+            Constants.ComponentType.CustomPage => "Custom Page",
+            Constants.ComponentType.CanvasApp => "Canvas App",
+            Constants.ComponentType.ModelDrivenApp => "Model-Driven App",
+            Constants.ComponentType.SiteMap => "Site Map",
+            Constants.ComponentType.SecurityRole => "Security Role",
+            Constants.ComponentType.BusinessProcessFlow => "Business Process Flow",
+            Constants.ComponentType.DesktopFlow => "Desktop Flow",
+            Constants.ComponentType.ConnectionReference => "Connection Reference",
+            Constants.ComponentType.EnvironmentVariable => "Environment Variable",
+            Constants.ComponentType.CustomConnector => "Custom Connector",
+            Constants.ComponentType.TableEntity => "Table (Entity)",
+            Constants.ComponentType.ColumnField => "Column (Field)",
+            Constants.ComponentType.Relationship => "Relationship",
+            Constants.ComponentType.OptionSetGlobal => "Global Option Set",
+            Constants.ComponentType.RibbonCommandBar => "Ribbon / Command Bar",
+            Constants.ComponentType.Other => "Other",
+            _ => "Unknown",
         };
     }
 }

@@ -57,22 +57,22 @@ namespace TELSANIA.Cartographer.Plugins.Actions
             // --- Gather components ---
             // Query vb_component where vb_entity_logical_name == EntityLogicalName
             // AND vb_crawlconfiguration == crawlConfigId
-            // AND vb_crawl_status != 10001004
+            // AND vb_crawl_status != Removed
             // AND vb_component_type is one of: Plugin, FlowAutomated, FlowScheduled, FlowInstant,
             //     BusinessRule, Workflow, Action, BPF
             var componentTypes = new object[]
             {
-                10001001, // Plugin
-                10001002, // FlowAutomated
-                10001003, // FlowScheduled
-                10001004, // FlowInstant
-                10001005, // BusinessRule
-                10001006, // Workflow
-                10001007, // Action
-                10001023  // BPF
+                Constants.ComponentType.PluginStep,
+                Constants.ComponentType.CloudFlowAutomated,
+                Constants.ComponentType.CloudFlowScheduled,
+                Constants.ComponentType.CloudFlowInstant,
+                Constants.ComponentType.BusinessRule,
+                Constants.ComponentType.ClassicWorkflow,
+                Constants.ComponentType.CustomAction,
+                Constants.ComponentType.BusinessProcessFlow
             };
 
-            // The status filter drops components whose vb_crawl_status is 10001004, and only
+            // The status filter drops components whose vb_crawl_status is Removed, and only
             // automation types are kept; forms, views, roles and the other types GetShortTypeLabel
             // knows never reach the diagram from this query.
             var query = new QueryExpression("vb_component")
@@ -84,7 +84,7 @@ namespace TELSANIA.Cartographer.Plugins.Actions
                     {
                         new ConditionExpression("vb_crawlconfiguration", ConditionOperator.Equal, crawlConfigId),
                         new ConditionExpression("vb_entity_logical_name", ConditionOperator.Equal, entityLogicalName),
-                        new ConditionExpression("vb_crawl_status", ConditionOperator.NotEqual, 10001004),
+                        new ConditionExpression("vb_crawl_status", ConditionOperator.NotEqual, Constants.CompCrawlStatus.Removed),
                         new ConditionExpression("vb_component_type", ConditionOperator.In, componentTypes)
                     }
                 }
@@ -213,19 +213,19 @@ namespace TELSANIA.Cartographer.Plugins.Actions
         {
             switch (value)
             {
-                case 10001001: return "Plugin";
-                case 10001002: return "Flow (Auto)";
-                case 10001003: return "Flow (Sched)";
-                case 10001004: return "Flow (Instant)";
-                case 10001005: return "Biz Rule";
-                case 10001006: return "Workflow";
-                case 10001007: return "Action";
-                case 10001008: return "Custom API";
-                case 10001009: return "JS";
-                case 10001012: return "Main Form";
-                case 10001015: return "View";
-                case 10001022: return "Role";
-                case 10001023: return "BPF";
+                case Constants.ComponentType.PluginStep: return "Plugin";
+                case Constants.ComponentType.CloudFlowAutomated: return "Flow (Auto)";
+                case Constants.ComponentType.CloudFlowScheduled: return "Flow (Sched)";
+                case Constants.ComponentType.CloudFlowInstant: return "Flow (Instant)";
+                case Constants.ComponentType.BusinessRule: return "Biz Rule";
+                case Constants.ComponentType.ClassicWorkflow: return "Workflow";
+                case Constants.ComponentType.CustomAction: return "Action";
+                case Constants.ComponentType.CustomApi: return "Custom API";
+                case Constants.ComponentType.JavaScriptWebResource: return "JS";
+                case Constants.ComponentType.EntityFormMain: return "Main Form";
+                case Constants.ComponentType.EntityViewSystem: return "View";
+                case Constants.ComponentType.SecurityRole: return "Role";
+                case Constants.ComponentType.BusinessProcessFlow: return "BPF";
                 default: return "Component";
             }
         }

@@ -113,7 +113,7 @@ namespace TELSANIA.Cartographer.Plugins.Actions
                     {
                         new ConditionExpression("vb_crawlconfiguration", ConditionOperator.Equal, crawlConfigId),
                         new ConditionExpression("vb_ai_summary", ConditionOperator.NotNull),
-                        new ConditionExpression("vb_crawl_status", ConditionOperator.NotEqual, 10001004)
+                        new ConditionExpression("vb_crawl_status", ConditionOperator.NotEqual, Constants.CompCrawlStatus.Removed)
                     }
                 },
                 PageInfo = new PagingInfo { Count = 5000, PageNumber = 1 }
@@ -210,7 +210,7 @@ namespace TELSANIA.Cartographer.Plugins.Actions
                 var existing = new Entity("vb_userguide", existingRecords[0].Id);
                 existing["vb_guide_content"] = guideContent;
                 existing["vb_guide_generated_on"] = DateTime.UtcNow;
-                existing["vb_generation_status"] = new OptionSetValue(10001002);
+                existing["vb_generation_status"] = new OptionSetValue(Constants.GenerationStatus.Complete);
                 ctx.Service.Update(existing);
                 ctx.Trace("Updated existing UserGuide record.");
             }
@@ -222,7 +222,7 @@ namespace TELSANIA.Cartographer.Plugins.Actions
                 userGuide["vb_app_name"] = appName;
                 userGuide["vb_guide_content"] = guideContent;
                 userGuide["vb_guide_generated_on"] = DateTime.UtcNow;
-                userGuide["vb_generation_status"] = new OptionSetValue(10001002);
+                userGuide["vb_generation_status"] = new OptionSetValue(Constants.GenerationStatus.Complete);
                 ctx.Service.Create(userGuide);
                 ctx.Trace("Created new UserGuide record.");
             }

@@ -109,14 +109,14 @@ namespace TELSANIA.Cartographer.Plugins.Actions
         }
 
         /// <summary>
-        /// Check 1: Find flow components (types 10001002, 10001003, 10001004) with failed flow sessions in last 24h.
+        /// Check 1: Find flow components (automated, scheduled and instant) with failed flow sessions in last 24h.
         /// </summary>
         private Dictionary<string, object> CheckFlowFailures(PluginContext ctx, Guid crawlConfigId)
         {
             ctx.Trace("Checking for flow failures in last 24 hours...");
             // Each component matching these types costs one extra query below, so the run makes
             // one round trip per flow component.
-            var components = QueryComponentsByType(ctx.Service, crawlConfigId, new[] { 10001002, 10001003, 10001004 });
+            var components = QueryComponentsByType(ctx.Service, crawlConfigId, new[] { Constants.ComponentType.CloudFlowAutomated, Constants.ComponentType.CloudFlowScheduled, Constants.ComponentType.CloudFlowInstant });
 
             if (components.Count == 0)
                 return new Dictionary<string, object>();
@@ -172,13 +172,13 @@ namespace TELSANIA.Cartographer.Plugins.Actions
         }
 
         /// <summary>
-        /// Check 2: Find plugin steps (type 10001001) that are disabled.
+        /// Check 2: Find plugin steps that are disabled.
         /// </summary>
         private Dictionary<string, object> CheckDisabledPluginSteps(PluginContext ctx, Guid crawlConfigId)
         {
             ctx.Trace("Checking for disabled plugin steps...");
             // Like the flow check, this issues one query per step component.
-            var components = QueryComponentsByType(ctx.Service, crawlConfigId, new[] { 10001001 });
+            var components = QueryComponentsByType(ctx.Service, crawlConfigId, new[] { Constants.ComponentType.PluginStep });
 
             if (components.Count == 0)
                 return new Dictionary<string, object>();
@@ -227,12 +227,12 @@ namespace TELSANIA.Cartographer.Plugins.Actions
         }
 
         /// <summary>
-        /// Check 3: Find environment variables (type 10001026) with no current value and no default value.
+        /// Check 3: Find environment variables with no current value and no default value.
         /// </summary>
         private Dictionary<string, object> CheckEmptyEnvironmentVariables(PluginContext ctx, Guid crawlConfigId)
         {
             ctx.Trace("Checking for environment variables with no value...");
-            var components = QueryComponentsByType(ctx.Service, crawlConfigId, new[] { 10001026 });
+            var components = QueryComponentsByType(ctx.Service, crawlConfigId, new[] { Constants.ComponentType.EnvironmentVariable });
 
             if (components.Count == 0)
                 return new Dictionary<string, object>();
