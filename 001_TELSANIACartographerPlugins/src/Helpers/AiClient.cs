@@ -54,9 +54,9 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
             trace.Trace("AI mode: {0}, Component: {1}, Metadata length: {2}",
                 mode, componentName, truncatedMetadata?.Length ?? 0);
 
-            // Only the exact value 10001001 selects BYOK. Any other value, including the default
-            // from GetAiMode, goes to the hosted path.
-            if (mode == 10001001) // BYOK
+            // Only the exact value BringYourOwnKey selects BYOK. Any other value, including the
+            // default from GetAiMode, goes to the hosted path.
+            if (mode == Constants.AiMode.BringYourOwnKey)
             {
                 return GenerateViaBYOK(config, componentType, componentName, entityName, triggerEvent, truncatedMetadata, trace);
             }
@@ -85,7 +85,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
             int mode = ConfigurationHelper.GetAiMode(config);
             trace.Trace("AI GenerateContent mode: {0}, Prompt length: {1}", mode, prompt.Length);
 
-            if (mode == 10001001)
+            if (mode == Constants.AiMode.BringYourOwnKey)
                 return GenerateContentViaBYOK(config, prompt, trace);
 
             return GenerateContentViaHosted(config, prompt, trace);
@@ -488,9 +488,8 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
         /// </summary>
         private static string ComputeHmacSignature(string licenseKey, string orgId, string timestamp)
         {
-            string secret = HmacSecret;
             string data = licenseKey + "\n" + orgId + "\n" + timestamp;
-            byte[] keyBytes = Encoding.UTF8.GetBytes(secret);
+            byte[] keyBytes = Encoding.UTF8.GetBytes(HmacSecret);
             byte[] dataBytes = Encoding.UTF8.GetBytes(data);
             using (var hmac = new HMACSHA256(keyBytes))
             {

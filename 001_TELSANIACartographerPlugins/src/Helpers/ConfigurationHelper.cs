@@ -59,9 +59,9 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
                 throw new System.ArgumentNullException(nameof(config));
 
             var modeAttr = config.GetAttributeValue<OptionSetValue>("vb_ai_mode");
-            // An unset mode returns 10001000, which GenerateSummary and GenerateContent route to
+            // An unset mode returns HostedAi, which GenerateSummary and GenerateContent route to
             // the hosted path.
-            return modeAttr != null ? modeAttr.Value : 10001000; // Default to Hosted
+            return modeAttr != null ? modeAttr.Value : Constants.AiMode.HostedAi;
         }
 
         public static string GetOpenAiApiKey(Entity config)
