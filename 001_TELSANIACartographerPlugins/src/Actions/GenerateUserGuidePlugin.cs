@@ -188,7 +188,7 @@ namespace TELSANIA.Cartographer.Plugins.Actions
             string appName, string guideContent)
         {
             // Check for existing record
-            var regarding = new QueryExpression("vb_userguide")
+            var query = new QueryExpression("vb_userguide")
             {
                 TopCount = 1,
                 ColumnSet = new ColumnSet(false),
@@ -201,7 +201,7 @@ namespace TELSANIA.Cartographer.Plugins.Actions
                     }
                 }
             };
-            var existingRecords = ctx.Service.RetrieveMultiple(regarding).Entities;
+            var existingRecords = ctx.Service.RetrieveMultiple(query).Entities;
 
             if (existingRecords.Count > 0)
             {

@@ -69,13 +69,13 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
 
                     // Left outer joins keep the step row when the filter, message or plugin type
                     // is absent; the aliased values then come back null.
-                    var stepLink = query.AddLink(
+                    var filterLink = query.AddLink(
                         "sdkmessagefilter",
                         "sdkmessagefilterid",
                         "sdkmessagefilterid",
                         JoinOperator.LeftOuter);
-                    stepLink.EntityAlias = "filter";
-                    stepLink.Columns = new ColumnSet("primaryobjecttypecode");
+                    filterLink.EntityAlias = "filter";
+                    filterLink.Columns = new ColumnSet("primaryobjecttypecode");
 
                     var msgLink = query.AddLink(
                         "sdkmessage",

@@ -40,13 +40,13 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
             {
                 try
                 {
-                    var resourceId = wfId.ToString();
+                    var sourceId = wfId.ToString();
                     // The ID is recorded as processed before the lookup and before any failure, so
                     // a workflow that is missing or errors out is still treated as seen and is not
                     // marked removed below.
-                    processedIds.Add(resourceId);
+                    processedIds.Add(sourceId);
 
-                    var wfEntity = new QueryExpression("workflow")
+                    var query = new QueryExpression("workflow")
                     {
                         ColumnSet = new ColumnSet("name", "category", "type", "primaryentity", "clientdata", "xaml",
                             "statuscode", "modifiedon", "description", "uniquename"),
@@ -56,7 +56,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                         }
                     };
 
-                    var wfCollection = service.RetrieveMultiple(wfEntity);
+                    var wfCollection = service.RetrieveMultiple(query);
                     if (wfCollection.Entities.Count == 0)
                     {
                         trace.Trace("CrawlWorkflowsHandler: Workflow {0} not found, skipping.", wfId);
@@ -102,7 +102,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                     }
 
                     // 6. Create or update
-                    if (existingComponents.TryGetValue(resourceId, out var existing))
+                    if (existingComponents.TryGetValue(sourceId, out var existing))
                     {
                         // Records whose source modification time shows no change are skipped
                         // without rewriting any field.
@@ -130,7 +130,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
                     }
                     else
                     {
-                        var newEntity = CrawlHelper.CreateComponentRecord(name, resourceId, componentType, crawlConfigId, modifiedOn);
+                        var newEntity = CrawlHelper.CreateComponentRecord(name, sourceId, componentType, crawlConfigId, modifiedOn);
                         newEntity["vb_entity_logical_name"] = CrawlHelper.Truncate(primaryEntity, 200);
                         newEntity["vb_trigger_event"] = CrawlHelper.Truncate(triggerEvent, 200);
                         newEntity["vb_connectors_used"] = CrawlHelper.Truncate(connectorsUsed, 4000);
