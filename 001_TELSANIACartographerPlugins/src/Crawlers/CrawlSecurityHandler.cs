@@ -408,7 +408,7 @@ namespace TELSANIA.Cartographer.Plugins.Crawlers
         /// </summary>
         private static string BuildJsonMetadata(params string[] keyValuePairs)
         {
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             for (int i = 0; i < keyValuePairs.Length - 1; i += 2)
             {
                 var key = keyValuePairs[i];

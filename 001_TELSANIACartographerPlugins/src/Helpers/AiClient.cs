@@ -119,7 +119,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
             string bodyJson = Serializer.Serialize(requestBody);
             trace.Trace("Calling hosted AI generate endpoint: {0}", endpoint);
 
-            using (var client = new System.Net.WebClient())
+            using (var client = new WebClient())
             {
                 client.Encoding = Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
@@ -182,7 +182,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
 
             trace.Trace("Calling BYOK generate endpoint: {0}, model: {1}, isAzure: {2}", fullEndpoint, model, isAzure);
 
-            using (var client = new System.Net.WebClient())
+            using (var client = new WebClient())
             {
                 client.Encoding = Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
@@ -243,7 +243,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
 
             trace.Trace("Calling hosted AI endpoint: {0}", endpoint);
 
-            using (var client = new System.Net.WebClient())
+            using (var client = new WebClient())
             {
                 client.Encoding = Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
@@ -316,7 +316,7 @@ namespace TELSANIA.Cartographer.Plugins.Helpers
 
             trace.Trace("Calling BYOK endpoint: {0}, model: {1}, isAzure: {2}", fullEndpoint, model, isAzure);
 
-            using (var client = new System.Net.WebClient())
+            using (var client = new WebClient())
             {
                 client.Encoding = Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
